@@ -124,7 +124,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 catch (Exception ex) { LastError = "Could not create " + Folder + ": " + ex.Message; }
                 LoadConfig();
                 LoadWrittenIds();
-                // First tick comes after 2 seconds, then one every 5 seconds.
+                // First tick comes after 2 seconds, then one every 5 seconds. The count starts
+                // again so that the first tick after any Start writes the status.
+                tickCount = 0;
                 timer = new Timer(delegate { OnTick(); }, null, 2000, 5000);
             }
             Log("started (v" + Version + "), writing to " + Folder);
