@@ -30,7 +30,8 @@ namespace NinjaTrader.NinjaScript.AddOns
     /// <summary>
     /// All state here is static and shared by three threads: the timer thread, the threads that
     /// raise account execution events, and the UI thread. engineLock guards running, timer,
-    /// attached and enabled. fileLock guards written, the daily counters and the file appends.
+    /// attached and enabled. fileLock guards written, the daily counters, the file appends and
+    /// the status file swap.
     /// </summary>
     internal static class PCSyncEngine
     {
@@ -489,13 +490,16 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 string path = Path.Combine(Folder, "status.json");
                 string tmp  = path + ".tmp";
-                Directory.CreateDirectory(Folder);
-                // UTF8Encoding(false) writes no byte order mark.
-                File.WriteAllText(tmp, sb.ToString(), new UTF8Encoding(false));
-                // If the replace or move throws an IOException, the temporary file is copied over
-                // the target and then deleted. Any other failure ends in LastError.
-                try { if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path); }
-                catch (IOException) { File.Copy(tmp, path, true); File.Delete(tmp); }
+                lock (fileLock)
+                {
+                    Directory.CreateDirectory(Folder);
+                    // UTF8Encoding(false) writes no byte order mark.
+                    File.WriteAllText(tmp, sb.ToString(), new UTF8Encoding(false));
+                    // If the replace or move throws an IOException, the temporary file is copied over
+                    // the target and then deleted. Any other failure ends in LastError.
+                    try { if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path); }
+                    catch (IOException) { File.Copy(tmp, path, true); File.Delete(tmp); }
+                }
             }
             catch (Exception ex) { LastError = "Could not write status: " + ex.Message; }
         }

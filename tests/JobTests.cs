@@ -5,6 +5,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript.AddOns;
 using Xunit;
@@ -104,6 +105,13 @@ namespace PropCompassSync.Tests
             PCSyncEngine.SetPaused(false);
             Assert.Equal(new[] { "p1" }, Ids(DateTime.Today));
             Assert.Contains("PAUSED|0", File.ReadAllLines(CfgPath));
+
+            // Pause set from two threads at once: both write status.json and neither fails.
+            Thread other = new Thread(delegate() { for (int i = 0; i < 200; i++) PCSyncEngine.SetPaused(i % 2 == 0); });
+            other.Start();
+            for (int i = 0; i < 200; i++) PCSyncEngine.SetPaused(i % 2 == 1);
+            other.Join();
+            Assert.Equal("", PCSyncEngine.LastError);
         }
 
         [Fact]
