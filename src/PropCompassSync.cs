@@ -677,7 +677,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// <summary>
         /// A frozen brush is read-only and can be used from any WPF thread.
         /// </summary>
-        private static Brush Frozen(Color c) { SolidColorBrush b = new SolidColorBrush(c); b.Freeze(); return (Brush)b; }
+        private static Brush Frozen(Color c) { SolidColorBrush b = new SolidColorBrush(c); b.Freeze(); return b; }
 
         private StackPanel  acctPanel;
         private TextBlock   txtState, txtErr;
@@ -789,12 +789,10 @@ namespace NinjaTrader.NinjaScript.AddOns
             acctPanel.Children.Clear();
             List<string> names = PCSyncEngine.AccountNames();
             shownAccounts = names.Count;
-            foreach (string nm in names.OrderBy(delegate(string x) { return x; }))
+            foreach (string name in names.OrderBy(delegate(string x) { return x; }))
             {
-                string name = nm;
                 CheckBox cb = new CheckBox { Content = name, IsChecked = PCSyncEngine.IsEnabled(name), Foreground = Fg, Margin = new Thickness(0, 0, 0, 3) };
-                CheckBox self = cb;
-                RoutedEventHandler h = delegate { if (building) return; PCSyncEngine.SetEnabled(name, self.IsChecked == true); };
+                RoutedEventHandler h = delegate { if (building) return; PCSyncEngine.SetEnabled(name, cb.IsChecked == true); };
                 cb.Checked += h;
                 cb.Unchecked += h;
                 acctPanel.Children.Add(cb);
