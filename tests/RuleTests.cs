@@ -1,6 +1,7 @@
 /*
- * The rules that the jobs rest on: the side and JSON form of a fill, how ids are read back from
- * disk, what a failed write leaves behind, and how replaced or vanished accounts are followed.
+ * The rules that the add-on's work rests on: the side and JSON form of a fill, how ids are read
+ * back from disk, what a failed write leaves behind, and how replaced or vanished accounts are
+ * followed.
  */
 using System;
 using System.Globalization;

@@ -1,6 +1,6 @@
 /*
- * One test a job, run through PCSyncEngine as the add-on class runs it: Start, the platform's
- * accounts and executions, Stop.
+ * One test for each thing the add-on does, run through PCSyncEngine as the add-on class runs it:
+ * Start, the platform's accounts and executions, Stop.
  */
 using System;
 using System.Globalization;
@@ -12,7 +12,7 @@ using Xunit;
 
 namespace PropCompassSync.Tests
 {
-    public class JobTests : EngineTest
+    public class SyncTests : EngineTest
     {
         [Fact]
         public void FirstTickWritesStatusAndStopRewritesIt()
